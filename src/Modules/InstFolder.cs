@@ -1,0 +1,55 @@
+using System;
+using Installer.Common;
+using Installer.Evaluate;
+using Installer.Evaluate.Destination;
+
+namespace Installer.Modules
+{
+    public class InstFolder
+    {
+        public string Source;
+        public string[] Destination1 = new string[0];
+        public string[] Destination2 = new string[0];
+        public ErrorMode Error;
+
+        /// <summary>
+        /// Stored as an int in the serialized form, so the numeric values must not change.
+        /// </summary>
+        public enum ErrorMode
+        {
+            Replace = 0,
+            Merge = 1,
+        }
+
+        public InstFolder()
+        {
+        }
+
+        public InstFolder(string source, string[] destination1, string[] destination2, ErrorMode error)
+        {
+            Source = source;
+            Destination1 = destination1;
+            Destination2 = destination2;
+            Error = error;
+        }
+
+        internal static InstFolder Deserialize(TextDeserializer reader)
+        {
+            // Only format 0 is understood; fields are read in the same order Serialize writes
+            // them.
+            if (0 == reader.ReadInt32())
+                return new InstFolder(reader.ReadPath(), reader.ReadArrayString(), reader.ReadArrayString(), (ErrorMode)reader.ReadInt32());
+            throw new Exception("Deserialization: Unexpected version.");
+        }
+
+        public void Serialize(TextSerializer writer)
+        {
+            // Format version tag, checked first by Deserialize.
+            writer.Write(0);
+            writer.WritePath(Source);
+            writer.Write(Destination1);
+            writer.Write(Destination2);
+            writer.Write((int)Error);
+        }
+    }
+}
