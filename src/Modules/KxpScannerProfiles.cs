@@ -69,6 +69,12 @@ namespace Installer.Modules
         private readonly string m_ExpressVersion = string.Empty;
         private readonly string[] m_ProfileNames = new string[0];
 
+        private enum Version
+        {
+            V1000 = 1000,
+            V2000 = 2000,
+        }
+
         public KxpScannerProfiles(int installVersion, string[] targets, string expressVersion, string[] profileNames)
         {
             m_InstallVersion = installVersion;

@@ -18,6 +18,11 @@ namespace Installer.Modules
 
         internal bool Odbc = false;
 
+        private enum Version
+        {
+            V0000 = 0,
+        }
+
         public Guid TypeId
         {
             get { return new Guid("{FD98AE82-3D4A-4815-B62F-B716D4F30C6D}"); }

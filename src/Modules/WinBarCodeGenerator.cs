@@ -324,8 +324,8 @@ namespace Installer.Modules
                                 newNode.ParentNode.ParentNode.RemoveChild(newNode.ParentNode);
                             }
                             // The imported profile is appended at the end of Profiles, so replaced
-                            // profiles move to the end.
-                            newDoc.DocumentElement.SelectSingleNode(@"Profiles").AppendChild(newDoc.ImportNode(oldNode.ParentNode, true));
+                            // profiles move to the end; the default settings have no Profiles yet.
+                            (newDoc.DocumentElement.SelectSingleNode(@"Profiles") ?? newDoc.DocumentElement.AppendChild(newDoc.CreateElement(@"Profiles"))).AppendChild(newDoc.ImportNode(oldNode.ParentNode, true));
                             save = true;
                         }
                     }
@@ -359,6 +359,8 @@ namespace Installer.Modules
         #region Helpers
 
         enum InstallMode { New = 0, Older, Same, Newer };
+
+        enum Version { V1000 = 1000, V2000 = 2000 };
 
         #endregion
     }

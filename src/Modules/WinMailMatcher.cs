@@ -246,6 +246,8 @@ namespace Installer.Modules
 
         enum InstallMode { New = 0, Older, Same, Newer };
 
+        enum Version { V1000 = 1000, V2000 = 2000 };
+
         #endregion
     }
 }

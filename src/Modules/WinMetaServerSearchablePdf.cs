@@ -225,11 +225,9 @@ namespace Installer.Modules
                 {
                     writer.Write(@"SC");
                     writer.Write(scripts.ToArray());
-                    // offset moves forward only by the scripts actually chosen, not by
-                    // m_Scripts.Length, so the language indices shift whenever any script is left
-                    // unselected.
-                    offset += scripts.Length;
                 }
+                // The language items follow all the script items, chosen or not.
+                offset += m_Scripts.Length;
 
                 var languages = m_Languages.Where((t, index) => selected[index + offset]).ToArray();
                 var LG = Path.Combine(folder, @"LG");
