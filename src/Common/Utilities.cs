@@ -361,24 +361,21 @@ namespace Installer.Common
 
         public static string XmlGetNodeValue(string file, string xpath, string defaultValue)
         {
-            XmlDocument doc = new XmlDocument();
-            doc.Load(file);
+            XmlDocument doc = Load(file);
             XmlNode node = doc.SelectSingleNode(xpath);
             return null == node ? defaultValue : node.InnerText;
         }
 
         public static void XmlSetNodeValue(string file, string xpath, string value)
         {
-            XmlDocument doc = new XmlDocument();
-            doc.Load(file);
+            XmlDocument doc = Load(file);
             doc.SelectSingleNode(xpath).InnerText = value;
             doc.Save(file);
         }
 
         public static void XmlRemoveNode(string file, string xpath)
         {
-            XmlDocument doc = new XmlDocument();
-            doc.Load(file);
+            XmlDocument doc = Load(file);
             XmlNode node = doc.SelectSingleNode(xpath);
             if (null != node)
             {
@@ -393,13 +390,26 @@ namespace Installer.Common
         /// </summary>
         public static void XmlRemoveNode(string file, string itemsXpath, string relativeXpath)
         {
-            XmlDocument doc = new XmlDocument();
-            doc.Load(file);
+            XmlDocument doc = Load(file);
             foreach (XmlNode node in doc.SelectNodes(itemsXpath + "/*" + relativeXpath).Cast<XmlNode>().ToList())
             {
                 node.ParentNode.RemoveChild(node);
             }
             doc.Save(file);
+        }
+
+        /// <summary>
+        /// Loads from a stream: loading by name goes through a Uri, which under Mono turns the
+        /// backslashes of a path into slashes.
+        /// </summary>
+        private static XmlDocument Load(string file)
+        {
+            XmlDocument doc = new XmlDocument();
+            using (Stream stream = File.OpenRead(file))
+            {
+                doc.Load(stream);
+            }
+            return doc;
         }
 
         // ---------- Special folders

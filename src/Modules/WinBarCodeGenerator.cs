@@ -279,7 +279,7 @@ namespace Installer.Modules
                     // is located by its Profiles/I/Name text.
                     string patchedData = Path.Combine(folderBP, "Settings.xml");
                     XmlDocument oldDoc = new XmlDocument();
-                    oldDoc.Load(patchedData);
+                    using (Stream stream = File.OpenRead(patchedData)) oldDoc.Load(stream);
                     if (@"BarCodeGeneratorSettings" != oldDoc.DocumentElement.Name)
                     {
                         throw new Exception();
@@ -293,7 +293,7 @@ namespace Installer.Modules
                     // default settings are the base.
                     if (File.Exists(destFile))
                     {
-                        newDoc.Load(destFile);
+                        using (Stream stream = File.OpenRead(destFile)) newDoc.Load(stream);
                     }
                     else
                     {
