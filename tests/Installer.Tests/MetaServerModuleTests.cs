@@ -30,8 +30,8 @@ namespace Installer.Tests
                 Run.Write(run.Payload("MC", "Client.dll"), "client");
                 string actions = Run.Common(@"DorreNia\Programs\Admin\Data\Actions");
                 PostInstallers(run, run.Payload("0", "AC"));
-                string setup = Mapped(Path.Combine(actions, @"Kofax VRS\PostInstall\VRSSDKRT.exe"));
-                string patch = Mapped(Path.Combine(actions, @"Kofax VRS\PostInstall\VrsSdkPatch.exe"));
+                string setup = Run.Mapped(Path.Combine(actions, @"Kofax VRS\PostInstall\VRSSDKRT.exe"));
+                string patch = Run.Mapped(Path.Combine(actions, @"Kofax VRS\PostInstall\VrsSdkPatch.exe"));
                 Run.Write(Path.Combine(actions, "Old.action"), "old");
                 string program = @"DorreNia\Programs\Admin";
                 Run.Write(run.At(program, "Old.dll"), "old");
@@ -89,16 +89,16 @@ namespace Installer.Tests
                 Run.Copy(run.At("Record"), run.Payload("0", "MS", "MetaServer.exe"));
                 string program = @"DorreNia\Programs\MetaServer";
                 string actions = Run.Common(@"DorreNia\Programs\MetaServer\Data\Actions");
-                string service = Mapped(run.At(program, "MetaServer.exe"));
-                string setup = Mapped(Path.Combine(actions, @"Kofax VRS\PostInstall\VRSSDKRT.exe"));
-                string patch = Mapped(Path.Combine(actions, @"Kofax VRS\PostInstall\VrsSdkPatch.exe"));
+                string service = Run.Mapped(run.At(program, "MetaServer.exe"));
+                string setup = Run.Mapped(Path.Combine(actions, @"Kofax VRS\PostInstall\VRSSDKRT.exe"));
+                string patch = Run.Mapped(Path.Combine(actions, @"Kofax VRS\PostInstall\VrsSdkPatch.exe"));
                 Run.Write(run.Payload("MC", "Client.dll"), "client");
                 Item(run.Payload("0", "0"), flow, logo);
                 Run.Write(run.Payload("0", "0M", "Master.tif"), "master");
                 Run.Write(run.Payload("0", "D0"), "database");
                 Item(run.Payload("0", "T0"), job, logo);
                 Run.Values(Run.Write(run.Payload("0", "R0"), ""), 1, "Logo", logo);
-                Command("gcc", "-shared -fPIC -o \"" + run.Payload("libshell32.so") + "\" " + Path.Combine(Run.Repository, "stubs", "shell32", "shell32.c"));
+                Run.Command("gcc", "-shared -fPIC -o \"" + run.Payload("libshell32.so") + "\" " + Path.Combine(Run.Repository, "stubs", "shell32", "shell32.c"));
 
                 Assert.True(0 == run.Install(), run.Output + run.Error);
 
@@ -241,27 +241,9 @@ namespace Installer.Tests
         private static void PostInstallers(Run run, string actions)
         {
             Run.Write(run.At("Record"), "#!/bin/sh\nprintf '%s\\n' \"$0 $*\" >>Started.txt\n");
-            Command("chmod", "+x \"" + run.At("Record") + "\"");
+            Run.Command("chmod", "+x \"" + run.At("Record") + "\"");
             Run.Copy(run.At("Record"), Path.Combine(actions, @"Kofax VRS\PostInstall\VRSSDKRT.exe"));
             Run.Copy(run.At("Record"), Path.Combine(actions, @"Kofax VRS\PostInstall\VrsSdkPatch.exe"));
-        }
-
-        /// <summary>
-        /// Mono's process start turns the backslashes of an exe's path into slashes: a link at
-        /// that path to the file named with backslashes lets the installed file run.
-        /// </summary>
-        private static string Mapped(string fileName)
-        {
-            string mapped = fileName.Replace('\\', '/');
-            Directory.CreateDirectory(Path.GetDirectoryName(mapped));
-            Command("ln", "-s \"" + fileName + "\" \"" + mapped + "\"");
-            return mapped;
-        }
-
-        private static void Command(string fileName, string arguments)
-        {
-            using (Process process = Process.Start(new ProcessStartInfo(fileName, arguments) { UseShellExecute = false }))
-                process.WaitForExit();
         }
 
         private static string[] Registered(Run run)

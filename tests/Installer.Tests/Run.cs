@@ -128,6 +128,24 @@ namespace Installer.Tests
             return process;
         }
 
+        /// <summary>
+        /// Mono's process start turns the backslashes of an exe's path into slashes: a link at
+        /// that path to the file named with backslashes lets the installed file run.
+        /// </summary>
+        public static string Mapped(string fileName)
+        {
+            string mapped = fileName.Replace('\\', '/');
+            Directory.CreateDirectory(Path.GetDirectoryName(mapped));
+            Command("ln", "-s \"" + fileName + "\" \"" + mapped + "\"");
+            return mapped;
+        }
+
+        public static void Command(string fileName, string arguments)
+        {
+            using (Process process = Process.Start(new ProcessStartInfo(fileName, arguments) { UseShellExecute = false }))
+                process.WaitForExit();
+        }
+
         public string Error
         {
             get { return File.Exists(At(@".\Error.txt")) ? File.ReadAllText(At(@".\Error.txt")) : null; }
