@@ -78,6 +78,32 @@ namespace Installer.Tests
         }
 
         [Fact]
+        public void SearchablePdfTakesTheLanguageSelectionAfterAllTheScripts()
+        {
+            string current = Environment.CurrentDirectory;
+            using (Run run = new Run())
+                try
+                {
+                    // In-process, as only the Contents dialog leaves a script out.
+                    Environment.CurrentDirectory = run.Folder;
+                    foreach (string file in new[] { @"SP\Pdf.exe", @"RQ\osd.traineddata", @"SC\Latin.traineddata", @"LG\eng.traineddata" })
+                        Run.Write(run.Payload("0", file.Split('\\')[0], file.Split('\\')[1]), file);
+                    Installer.Modules.IModule pdf = new Installer.Modules.WinMetaServerSearchablePdf(1000, true, "Searchable PDF", Id, "DorreNia.Pdf", "Applications", "Pdf.exe", Targets, new[] { "Latin" }, new[] { "eng" }, "5.5");
+                    string[] warnings;
+                    Tuple<string, string>[] postInstallers;
+                    using (Installer.Common.TextSerializer writer = new Installer.Common.TextSerializer(new MemoryStream()))
+                        pdf.Install(true, run.Payload("0"), "", "", "", "", writer, new[] { true, false, true }, false, out warnings, out postInstallers);
+
+                    Assert.Equal(new[] { "eng.traineddata", "osd.traineddata" }, Names(run.At(@"DorreNia\Programs\SearchablePdf\tessdata")));
+                    Assert.Empty(Names(run.At(@"DorreNia\Programs\SearchablePdf\tessdata\script")));
+                }
+                finally
+                {
+                    Environment.CurrentDirectory = current;
+                }
+        }
+
+        [Fact]
         public void ServerInstallsApplicationDataShortcutsAndStartsTheService()
         {
             using (Run run = new Run())
