@@ -81,9 +81,7 @@ namespace Installer.Tests
                 Assert.True(File.Exists(run.At(folder, "bin", "SharpHelper.dll")));
                 Assert.Equal("helper", File.ReadAllText(Path.Combine(bin, "SharpHelper.dll")));
                 Assert.Equal(run.At(folder, "Sharp.inf") + "\n", File.ReadAllText(Path.Combine(bin, "Registered.txt")));
-                string key = @"SOFTWARE\DorreNia\CB.Sharp";
-                Assert.Equal(new[] { "Kofax Capture,Export", "Sharp", "Sharp Export", Path.Combine(folder, "Sharp.dll"), "1.2.0.0", "Kofax Capture" },
-                    new[] { "Category", "Name", "DisplayName", "InstallLocation", "Version", "Targets" }.Select(name => run.RegistryValue(key, name)));
+                Assert.Equal(new[] { "Kofax Capture,Export", "Sharp", "Sharp Export", Path.Combine(folder, "Sharp.dll"), "1.2.0.0", "Kofax Capture" }, run.Product("CB.Sharp"));
                 Assert.Equal(Record(new KcConnectors().TypeId, new[] { "2000", "EC", "Sharp Export", "CB.Sharp", "Sharp", folder, "1", "CB.Id", "6" }.Concat(info).Concat(new[] { "XX" }).ToArray()), run.Record());
             }
         }
@@ -134,8 +132,7 @@ namespace Installer.Tests
                 Assert.Equal("exe", File.ReadAllText(run.At(exe)));
                 Assert.True(File.Exists(run.At("DorreNia", "Commander.lnk")));
                 Assert.True(File.Exists(Path.Combine(run.Home, "Desktop", "Commander.lnk")));
-                Assert.Equal(new[] { "Express,Application", "Commander", "Commander", exe, "1.5.0.0", "Kofax Express,3.3" },
-                    new[] { "Category", "Name", "DisplayName", "InstallLocation", "Version", "Targets" }.Select(name => run.RegistryValue(@"SOFTWARE\DorreNia\CB.Commander", name)));
+                Assert.Equal(new[] { "Express,Application", "Commander", "Commander", exe, "1.5.0.0", "Kofax Express,3.3" }, run.Product("CB.Commander"));
                 Assert.Equal(Record(new KxpCommander().TypeId, "2000", "CC", "Commander", "CB.Commander", "Commander", "Express,Application", "cbCommander.exe", "1.5.0.0", "1", "Kofax Express,3.3", "XX"), run.Record());
             }
         }

@@ -50,7 +50,7 @@ namespace Installer.Tests
                 string[] shortcut = { exe, program, "", "", "0", "False" };
                 Assert.Equal(shortcut, Link(run.At("DorreNia", "MetaServer Admin.lnk")));
                 Assert.Equal(shortcut, Link(run.At("MetaServer Admin.lnk")));
-                Assert.Equal(new[] { "Applications", "DorreNia.Admin", "MetaServer Admin", exe, "3.2.0.0", "MetaServer,3" }, Registered(run));
+                Assert.Equal(new[] { "Applications", "DorreNia.Admin", "MetaServer Admin", exe, "3.2.0.0", "MetaServer,3" }, run.Product(Id));
                 Assert.Equal(new[] { "0", AdminType.ToString(), "2000", "MA", "MetaServer Admin", Id, "DorreNia.Admin", "Applications", "Admin.exe", "3.2.0.0", "1", "MetaServer,3", "XX", End }, run.Record());
             }
         }
@@ -72,7 +72,7 @@ namespace Installer.Tests
                 Assert.Equal(new[] { "eng.traineddata", "osd.traineddata" }, Names(run.At(program + @"\tessdata")));
                 Assert.Equal(new[] { "Latin.traineddata" }, Names(run.At(program + @"\tessdata\script")));
                 Assert.Equal(@"SC\Latin.traineddata", File.ReadAllText(run.At(program + @"\tessdata\script", "Latin.traineddata")));
-                Assert.Equal(new[] { "Applications", "DorreNia.Pdf", "Searchable PDF", Path.Combine(program, "Pdf.exe"), "5.5", "MetaServer,3" }, Registered(run));
+                Assert.Equal(new[] { "Applications", "DorreNia.Pdf", "Searchable PDF", Path.Combine(program, "Pdf.exe"), "5.5", "MetaServer,3" }, run.Product(Id));
                 Assert.Equal(new[] { "0", PdfType.ToString(), "2000", Id, "1", "MetaServer,3", "SP", "Searchable PDF", "DorreNia.Pdf", "Applications", "Pdf.exe", "5.5", "SC", "1", "Latin", "LG", "1", "eng", "XX", End }, run.Record());
             }
         }
@@ -148,7 +148,7 @@ namespace Installer.Tests
                     Assert.Equal(new[] { status, program, "/s", status, "3", "True" }, Link(Path.Combine(folder, "Info.lnk")));
                     Assert.Equal(new[] { status, program, "", "", "0", "True" }, Link(Path.Combine(folder, "Manage.lnk")));
                 }
-                Assert.Equal(new[] { "Applications", "DorreNia.MetaServer", "MetaServer", Path.Combine(program, "MetaServer.exe"), "3.2.0.0", "MetaServer,3" }, Registered(run));
+                Assert.Equal(new[] { "Applications", "DorreNia.MetaServer", "MetaServer", Path.Combine(program, "MetaServer.exe"), "3.2.0.0", "MetaServer,3" }, run.Product(Id));
                 Assert.Equal(new[] { "0", ServerType.ToString(), "2000", Id, "1", "MetaServer,3", "MS", "MetaServer", "DorreNia.MetaServer", "Applications", "MetaServer.exe", "3.2.0.0", "WF", "1", "Flow", "TK", "1", "Job", "XX", End }, run.Record());
             }
         }
@@ -173,7 +173,7 @@ namespace Installer.Tests
                 string[] shortcut = { exe, program, "", exe, "1", "False" };
                 Assert.Equal(shortcut, Link(run.At("DorreNia", "MetaServer Operator.lnk")));
                 Assert.Equal(shortcut, Link(run.At("MetaServer Operator.lnk")));
-                Assert.Equal(new[] { "Applications", "DorreNia.Validate", "MetaServer Operator", exe, "3.2.0.0", "MetaServer,3" }, Registered(run));
+                Assert.Equal(new[] { "Applications", "DorreNia.Validate", "MetaServer Operator", exe, "3.2.0.0", "MetaServer,3" }, run.Product(Id));
                 Assert.Equal(new[] { "0", ValidateType.ToString(), "2000", "MV", "MetaServer Operator", Id, "DorreNia.Validate", "Applications", "Validate.exe", "3.2.0.0", "1", "MetaServer,3", "XX", End }, run.Record());
             }
         }
@@ -270,11 +270,6 @@ namespace Installer.Tests
             Run.Command("chmod", "+x \"" + run.At("Record") + "\"");
             Run.Copy(run.At("Record"), Path.Combine(actions, @"Kofax VRS\PostInstall\VRSSDKRT.exe"));
             Run.Copy(run.At("Record"), Path.Combine(actions, @"Kofax VRS\PostInstall\VrsSdkPatch.exe"));
-        }
-
-        private static string[] Registered(Run run)
-        {
-            return new[] { "Category", "Name", "DisplayName", "InstallLocation", "Version", "Targets" }.Select(name => run.RegistryValue(@"SOFTWARE\DorreNia\" + Id, name)).ToArray();
         }
 
         /// <summary>

@@ -179,6 +179,15 @@ namespace Installer.Tests
             return null == value ? null : value.Value;
         }
 
+        /// <summary>
+        /// A product registered under HKLM\SOFTWARE\DorreNia\id: Category, Name, DisplayName,
+        /// InstallLocation, Version and Targets.
+        /// </summary>
+        public string[] Product(string id)
+        {
+            return new[] { "Category", "Name", "DisplayName", "InstallLocation", "Version", "Targets" }.Select(name => RegistryValue(@"SOFTWARE\DorreNia\" + id, name)).ToArray();
+        }
+
         public void SetRegistry(string key, params string[] namesAndValues)
         {
             string folder = Path.Combine(Path.Combine(Registry, "LocalMachine"), key.ToLowerInvariant().Replace('\\', '/'));

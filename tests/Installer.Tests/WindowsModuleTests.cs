@@ -32,12 +32,6 @@ namespace Installer.Tests
                 return XDocument.Load(stream);
         }
 
-        private static void AssertRegistered(Run run, string id, string name, string stringId, string version, string exe)
-        {
-            string key = @"SOFTWARE\DorreNia\" + id;
-            Assert.Equal(new[] { "Applications", stringId, name, exe, version, "Windows" }, new[] { "Category", "Name", "DisplayName", "InstallLocation", "Version", "Targets" }.Select(value => run.RegistryValue(key, value)));
-        }
-
         [Fact]
         public void InstFilesInstallsADataFileWithItsOdbcDataSourceAndTheSQLiteDriver()
         {
@@ -124,7 +118,7 @@ namespace Installer.Tests
                 Assert.Equal("exe", File.ReadAllText(run.At(exe)));
                 Assert.True(File.Exists(Desktop(run, "Bar Code Generator.lnk")));
                 Assert.True(File.Exists(run.At("DorreNia", "Bar Code Generator.lnk")));
-                AssertRegistered(run, "BCG", "Bar Code Generator", "BarCodeGenerator", "2.0", exe);
+                Assert.Equal(new[] { "Applications", "BarCodeGenerator", "Bar Code Generator", exe, "2.0", "Windows" }, run.Product("BCG"));
                 Assert.Equal(new[] { "0", module.ToString(), "2000", "1", "Windows", "BA", "Bar Code Generator", "BCG", "BarCodeGenerator", "Applications", "BarCodeGenerator.exe", "2.0", "BP", "2", "P1", "P2", "XX", Guid.Empty.ToString() }, run.Record());
                 XDocument document = Load(settings);
                 Assert.Equal("600", (string)document.Root.Attribute("Dpi"));
@@ -156,7 +150,7 @@ namespace Installer.Tests
                 Assert.Equal("<html/>", File.ReadAllText(Path.Combine(Utilities.GetSpecialName(Utilities.SpecialName.ModuleDataDataDirectory, "CreateInstaller"), "HTML Templates", "Letter", "Page.html")));
                 Assert.True(File.Exists(Desktop(run, "Create Installer.lnk")));
                 Assert.True(File.Exists(run.At("DorreNia", "Create Installer.lnk")));
-                AssertRegistered(run, "CI1", "Create Installer", "CreateInstaller", "3.0", exe);
+                Assert.Equal(new[] { "Applications", "CreateInstaller", "Create Installer", exe, "3.0", "Windows" }, run.Product("CI1"));
                 Assert.Equal(new[] { "0", module.ToString(), "2000", "CI", "Create Installer", "CI1", "CreateInstaller", "Applications", "CreateInstaller.exe", "3.0", "1", "Windows", "XX", Guid.Empty.ToString() }, run.Record());
             }
         }
@@ -175,7 +169,7 @@ namespace Installer.Tests
                 Assert.True(0 == run.Install(), run.Output + run.Error);
 
                 Assert.Equal(new[] { "MailMatcher.exe" }, Directory.GetFiles(run.At(Path.GetDirectoryName(exe))).Select(Path.GetFileName));
-                AssertRegistered(run, "MM1", "Mail Matcher", "MailMatcher", "4.0", exe);
+                Assert.Equal(new[] { "Applications", "MailMatcher", "Mail Matcher", exe, "4.0", "Windows" }, run.Product("MM1"));
                 Assert.Equal(new[] { "0", module.ToString(), "2000", "MM", "Mail Matcher", "MM1", "MailMatcher", "Applications", "MailMatcher.exe", "4.0", "1", "Windows", "XX", Guid.Empty.ToString() }, run.Record());
                 foreach (string link in new[] { Desktop(run, "Mail Matcher.lnk"), run.At("DorreNia", "Mail Matcher.lnk") })
                 {
