@@ -150,9 +150,9 @@ namespace Installer.Modules
                 // The version of the separately installed main server, read from the registry; it
                 // is empty if the key is missing.
                 var oldVersion = ApplicationVersion(@"5edc4fab-79b3-4c13-8323-66275af10535");
-                var newVersion = new Version(m_Version);
+                var newVersion = null == m_Version ? null : new Version(m_Version);
 
-                if (!string.IsNullOrEmpty(oldVersion) && new Version(@"3.1.35.81") >= new Version(oldVersion) && new Version(5, 5) <= newVersion)
+                if (!string.IsNullOrEmpty(oldVersion) && null != newVersion && new Version(@"3.1.35.81") >= new Version(oldVersion) && new Version(5, 5) <= newVersion)
                 {
                     throw new Common.Exceptions.ExceptionWithHyperLink(@"Your version of MetaServer (" + oldVersion + @") requires version 3.0 of the Searchable PDF module.", @"Download 3.0 installer", @"https://www.dorrenia.example/downloads/DorreNia_Windows_MetaServer_-_Searchable_PDF_3.0.exe");
                 }

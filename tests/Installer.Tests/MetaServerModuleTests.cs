@@ -103,6 +103,33 @@ namespace Installer.Tests
                 }
         }
 
+        /// <summary>
+        /// A package of scripts and languages alone adds them to the installed application, and
+        /// is refused where the application is not installed.
+        /// </summary>
+        [Fact]
+        public void SearchablePdfAddsScriptsAndLanguagesToTheInstalledApplication()
+        {
+            using (Run run = new Run())
+            {
+                run.Describe(true, PdfType, 1000, Id, Targets, "SC", new[] { "Latin" }, "LG", new[] { "eng" }, "XX");
+                foreach (string file in new[] { @"RQ\osd.traineddata", @"SC\Latin.traineddata", @"LG\eng.traineddata" })
+                    Run.Write(run.Payload("0", file.Split('\\')[0], file.Split('\\')[1]), file);
+
+                Assert.Equal(1, run.Install());
+                Assert.Equal("MetaServer - Searchable PDF is not installed on your system.", run.Error);
+
+                File.Delete(run.At(@".\Error.txt"));
+                string program = @"DorreNia\Programs\SearchablePdf";
+                run.SetRegistry(@"SOFTWARE\DorreNia\" + Id, "InstallLocation", Path.Combine(program, "Pdf.exe"), "Version", "5.5");
+                Assert.True(0 == run.Install(), run.Output + run.Error);
+
+                Assert.Equal(new[] { "eng.traineddata", "osd.traineddata" }, Names(run.At(program + @"\tessdata")));
+                Assert.Equal(new[] { "Latin.traineddata" }, Names(run.At(program + @"\tessdata\script")));
+                Assert.Equal(new[] { "0", PdfType.ToString(), "2000", Id, "1", "MetaServer,3", "SC", "1", "Latin", "LG", "1", "eng", "XX", End }, run.Record());
+            }
+        }
+
         [Fact]
         public void ServerInstallsApplicationDataShortcutsAndStartsTheService()
         {
