@@ -26,8 +26,6 @@ namespace CreateInstaller.Common
         internal static readonly EvaluateOption OptionSeparator = new EvaluateOption(null, "-");
         internal static readonly EvaluateOption OptionLevelSeparator = new EvaluateOption(null, Resources.Evaluate_Menu_00002_LevelSeparator);
         internal static readonly EvaluateOption OptionMyText = new EvaluateOption("TXT", Resources.Evaluate_Menu_00003_MyText);
-        internal static readonly EvaluateOption OptionServerUserName = new EvaluateOption("SUN", Resources.Evaluate_Menu_00004_Braces + Resources.Evaluate_Menu_00051_ServerUserName);
-        internal static readonly EvaluateOption OptionServerComputerName = new EvaluateOption("SCN", Resources.Evaluate_Menu_00004_Braces + Resources.Evaluate_Menu_00052_ServerComputerName);
         internal static readonly EvaluateOption OptionPathApplicationData = new EvaluateOption("FPAD", Resources.Evaluate_Menu_0000D_Path + Resources.Evaluate_Menu_000D1_PathApplicationData);
         internal static readonly EvaluateOption OptionPathCDorreNia = new EvaluateOption("FPCD", Resources.Evaluate_Menu_0000D_Path + Resources.Evaluate_Menu_000D2_PathCCaptureBites);
         internal static readonly EvaluateOption OptionPathDorreNiaFolderScan = new EvaluateOption("FPFS", Resources.Evaluate_Menu_0000D_Path + Resources.Evaluate_Menu_000D3_PathCaptureBitesFolderScan);
