@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace Installer.Dialogs
@@ -138,9 +139,8 @@ namespace Installer.Dialogs
 
         private void btnOK_Click(object sender, EventArgs e)
         {
-            // The length counts modules, not checked files, so this only stops when the module
-            // list is empty.
-            if (Selected.Length == 0)
+            // Stops on an empty module list, and a master user who has unchecked every file.
+            if (Selected.Length == 0 || (m_MasterUser && !Selected.Any(files => files.Contains(true))))
             {
                 MessageBox.Show("Please select what you want to install.", Text);
                 return;

@@ -251,13 +251,12 @@ namespace Installer.Modules
               // Copy to Total Agility
               Utilities.CopyDirectory(System.IO.Path.Combine(source1, "bin"), totalAgilityBin, null);
 
-              // If produces product information and post-installer
-              if (Directory.Exists(source2))
+              // If produces product information and post-installer, unless the Capture block
+              // above has already copied and queued the same helper
+              if (Directory.Exists(source2) && string.IsNullOrEmpty(captureBin))
               {
                 // Delay post-installation of helper applications to AFTER product has been detected so that all applications can terminate at the same time
                 string[] helperAppsInfo = System.IO.File.ReadAllLines(System.IO.Path.Combine(source2, "PostInstall.txt"));
-                // This repeats the Capture block. When both Capture and Total Agility are present,
-                // the helper is copied twice to the same place and queued twice.
                 string targetPath = System.IO.Path.Combine(System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "DorreNia\\Kofax\\ExportConnectors"), stringId);
                 string destinationName = helperAppsInfo[1];
                 string destination2 = System.IO.Path.Combine(targetPath, destinationName);

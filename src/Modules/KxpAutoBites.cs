@@ -243,7 +243,7 @@ namespace Installer.Modules
             Utilities.DeleteDirectory(applicationFolder);
             Utilities.CopyDirectory(source, applicationFolder, null);
             // File processing configuration
-            string destination2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DorreNia\\Express\\Programs\\AutoBites\\Data\\File Processing");
+            string destination2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DorreNia\\Express\\Programs\\" + m_ApplicationStringId + "\\Data\\File Processing");
             Utilities.CopyDirectory(source2, destination2, null);
 
             Utilities.CreateShortcuts(m_ApplicationName, filePath, -1, "", false);
@@ -292,9 +292,10 @@ namespace Installer.Modules
             // the offset.
             string source = Path.Combine(folder, ix.ToString());
 
-            // The target is cleared before copying, so files from a profile installed earlier do
-            // not remain.
-            Utilities.DeleteDirectory(folder2);
+            // A profile's own target is cleared before copying, so files from a profile installed
+            // earlier do not remain. The "Source Folder" is shared by all "System Jobs" profiles,
+            // so it is not cleared.
+            if (!systemJobs) Utilities.DeleteDirectory(folder2);
             Utilities.CopyDirectory(source, folder2, null);
           }
         }

@@ -54,9 +54,7 @@ namespace Installer.Modules
             m_InstallVersion = installVersion;
 
             m_Targets = targets;
-            // No string can equal both "3.3" and "3.2", so this condition is never true and the
-            // throw below never runs.
-            if ("3.3" == expressVersion && "3.2" == expressVersion && "3.1" == Installer.Common.Utilities.ExpressVer())
+            if (("3.3" == expressVersion || "3.2" == expressVersion) && "3.1" == Installer.Common.Utilities.ExpressVer())
             {
                 throw new Exception(String.Format("Cannot install: Kofax Express {0} expected, but {1} detected.\r\n\r\nPlease upgrade to Kofax Express {0}.", expressVersion, Installer.Common.Utilities.ExpressVer()));
             }
@@ -213,9 +211,8 @@ namespace Installer.Modules
                                 {
                                     MessageBox.Show("Unable to install batch '" + batchName + "',\n\njob '" + jobName + "' does not exist.", "Warning");
                                 }
-                                // break, not continue: every item after the first missing job is
-                                // skipped as well, with no warning when silent.
-                                break;
+                                // Only this batch is skipped, with no warning when silent.
+                                continue;
                             }
 
                             // install batch

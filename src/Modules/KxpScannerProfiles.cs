@@ -79,7 +79,7 @@ namespace Installer.Modules
         {
             m_InstallVersion = installVersion;
             m_Targets = targets;
-            if ( (@"3.3" == expressVersion) && (@"3.2" == expressVersion) && (@"3.1" == Utilities.ExpressVer()) )
+            if ( ((@"3.3" == expressVersion) || (@"3.2" == expressVersion)) && (@"3.1" == Utilities.ExpressVer()) )
             {
                 throw new Exception(string.Format("Cannot install: Kofax Express {0} expected, but {1} detected.\r\n\r\nPlease upgrade to Kofax Express {0}.", expressVersion, Utilities.ExpressVer()));
             }

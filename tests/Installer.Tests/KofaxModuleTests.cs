@@ -96,7 +96,8 @@ namespace Installer.Tests
                 Run.Write(run.Payload("0", "FP", "Rules.xml"), "rules");
                 Run.Write(run.Payload("0", "0", "Invoices.xml"), "invoices");
                 Run.Write(run.Payload("0", "1", "Scan.xml"), "scan");
-                string[] profiles = { "Invoices", @"System Jobs\Scan" };
+                Run.Write(run.Payload("0", "2", "Sort.xml"), "sort");
+                string[] profiles = { "Invoices", @"System Jobs\Scan", @"System Jobs\Sort" };
                 run.Describe(true, new KxpAutoBites().TypeId, 1000, new[] { "Kofax Express,3.3" }, "AB", "AutoBites", "CB.AutoBites", "AutoBites", "Express,Application", "AutoBites.exe", "2.1.0.0", "JP", profiles, "XX");
 
                 Assert.True(0 == run.Install(), run.Output + run.Error);
@@ -111,7 +112,8 @@ namespace Installer.Tests
                 string data = Run.Common(@"DorreNia\Express\Programs\AutoBites\Data");
                 Assert.Equal("invoices", File.ReadAllText(Path.Combine(data, "Invoices", "Invoices.xml")));
                 Assert.Equal("scan", File.ReadAllText(Path.Combine(data, "System Jobs", "Source Folder", "Scan.xml")));
-                Assert.Equal(Record(new KxpAutoBites().TypeId, "2000", "1", "Kofax Express,3.3", "AB", "AutoBites", "CB.AutoBites", "AutoBites", "Express,Application", "AutoBites.exe", "2.1.0.0", "JP", "2", "Invoices", @"System Jobs\Scan", "XX"), run.Record());
+                Assert.Equal("sort", File.ReadAllText(Path.Combine(data, "System Jobs", "Source Folder", "Sort.xml")));
+                Assert.Equal(Record(new KxpAutoBites().TypeId, "2000", "1", "Kofax Express,3.3", "AB", "AutoBites", "CB.AutoBites", "AutoBites", "Express,Application", "AutoBites.exe", "2.1.0.0", "JP", "3", "Invoices", @"System Jobs\Scan", @"System Jobs\Sort", "XX"), run.Record());
             }
         }
 

@@ -146,7 +146,7 @@ namespace Installer.Tests
         }
 
         [Fact]
-        public void ABatchOfAMissingJobStopsTheJobsAndBatchesAfterIt()
+        public void ABatchOfAMissingJobIsSkippedAndTheItemsAfterItInstall()
         {
             using (Run run = new Run())
             {
@@ -159,9 +159,9 @@ namespace Installer.Tests
                 string[] record = Installed(run, KofaxModuleTests.JobsBatches("3.3", new[] { "A", "B", "C" }, new[] { "", "1", "" }));
 
                 string jobs = Run.Common(@"Kofax\Kofax Express 3.3\Jobs");
-                Assert.Equal(new[] { Path.Combine(jobs, "A") }, Directory.GetDirectories(jobs));
+                Assert.Equal(new[] { "A", "C" }, Directory.GetDirectories(jobs).Select(Path.GetFileName).OrderBy(job => job));
                 Assert.False(Directory.Exists(Run.Common(@"Kofax\Kofax Express 3.3\Batches")));
-                Assert.Equal(KofaxModuleTests.Record(new KxpJobsBatches().TypeId, "2000", "JN", "1", "A", "XX"), record);
+                Assert.Equal(KofaxModuleTests.Record(new KxpJobsBatches().TypeId, "2000", "JN", "2", "A", "C", "XX"), record);
             }
         }
     }
