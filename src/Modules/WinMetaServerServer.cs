@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Av = System.Reflection.AssemblyName;
+using AssemblyName = System.Reflection.AssemblyName;
 using File = System.IO.File;
 using IOPath = System.IO.Path;
 using Directory = System.IO.Directory;
@@ -10,7 +10,7 @@ using System.Windows.Forms;
 using Environment = System.Environment;
 using Process = System.Diagnostics.Process;
 using ProcessWindowStyle = System.Diagnostics.ProcessWindowStyle;
-using Cu = Installer.Common.Utilities;
+using Utilities = Installer.Common.Utilities;
 
 namespace Installer.Modules
 {
@@ -276,7 +276,7 @@ namespace Installer.Modules
                     Version installingVersion = new Version(m_Version);
                     // Workflows or tasks installed without the application must not be newer than
                     // the installed server; m_Version must parse here or Version throws.
-                    Version productVersion = Av.GetAssemblyName(metaServerExe).Version;
+                    Version productVersion = AssemblyName.GetAssemblyName(metaServerExe).Version;
                     if (installingVersion > productVersion)
                         throw new Exception("This installer includes workflows or tasks that are not compatible with your current version of MetaServer.\r\n\r\nFirst install the latest version of MetaServer and try again.");
                 }
@@ -317,7 +317,7 @@ namespace Installer.Modules
                         try
                         {
                             Version installingVersion = new Version(m_Version);
-                            Version productVersion = Av.GetAssemblyName(metaServerExe).Version;
+                            Version productVersion = AssemblyName.GetAssemblyName(metaServerExe).Version;
                             if (installingVersion < productVersion)
                                 installMode = InstallMode.Older;
                             else if (installingVersion == productVersion)
@@ -340,21 +340,21 @@ namespace Installer.Modules
                         string commonFolder = IOPath.Combine(IOPath.GetDirectoryName(folder), "MC");
                         // The program folder and the MetaMan folder are wiped before copying so no
                         // stale files survive from a previous install.
-                        Cu.DeleteDirectory(cbFolder);
+                        Utilities.DeleteDirectory(cbFolder);
                         string msmSource = IOPath.Combine(IOPath.GetDirectoryName(cbFolder), "MetaMan");
-                        Cu.DeleteDirectory(msmSource);
-                        Cu.CopyCommonDirectory(msSource, commonFolder, cbFolder);
+                        Utilities.DeleteDirectory(msmSource);
+                        Utilities.CopyCommonDirectory(msSource, commonFolder, cbFolder);
 
                         string MmSource = IOPath.Combine(folder, "MM");
                         if (Directory.Exists(MmSource))
-                            Cu.CopyDirectory(MmSource, msmSource);
+                            Utilities.CopyDirectory(MmSource, msmSource);
 
                         // Copy Actions to their shared location.
                         string commonData = IOPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"DorreNia\Programs\MetaServer\Data\Actions");
                         string dataFolder = IOPath.Combine(folder, "AC");
                         // Actions are replaced as a whole in the shared data folder.
-                        Cu.DeleteDirectory(commonData);
-                        Cu.CopyDirectory(dataFolder, commonData);
+                        Utilities.DeleteDirectory(commonData);
+                        Utilities.CopyDirectory(dataFolder, commonData);
 
                         string vrsSdk = IOPath.Combine(commonData, @"Kofax VRS\PostInstall\VRSSDKRT.exe");
                         // Post-install entries use "exe|arguments"; both tools are pointed at the
@@ -370,23 +370,23 @@ namespace Installer.Modules
                         string msStatus = IOPath.Combine(cbFolder, "MS_Status.exe");
                         // Old shortcuts and desktop folders are removed before the four shortcuts
                         // are recreated, so a repeated install does not leave duplicates.
-                        Cu.DeleteShortcuts(string.Format("{0}/{1}", "MetaServer", "Start or restart"));
-                        Cu.DeleteShortcuts(string.Format("{0}/{1}", "MetaServer", "Stop"));
-                        Cu.DeleteShortcuts(string.Format("{0}/{1}", "MetaServer", "Info"));
-                        Cu.DeleteShortcuts(string.Format("{0}/{1}", "MetaServer", "Manage"));
-                        Cu.DeleteDirectory(IOPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "MetaServer"));
-                        Cu.DeleteDirectory(IOPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), "MetaServer"));
+                        Utilities.DeleteShortcuts(string.Format("{0}/{1}", "MetaServer", "Start or restart"));
+                        Utilities.DeleteShortcuts(string.Format("{0}/{1}", "MetaServer", "Stop"));
+                        Utilities.DeleteShortcuts(string.Format("{0}/{1}", "MetaServer", "Info"));
+                        Utilities.DeleteShortcuts(string.Format("{0}/{1}", "MetaServer", "Manage"));
+                        Utilities.DeleteDirectory(IOPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "MetaServer"));
+                        Utilities.DeleteDirectory(IOPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), "MetaServer"));
 
-                        Cu.CreateCommonShortcuts(string.Format("{0}/{1}", "MetaServer", "Start or restart"), msStatus, (int) Cu.IconIndex.Software, "/i", true);
-                        Cu.CreateCommonShortcuts(string.Format("{0}/{1}", "MetaServer", "Stop"), msStatus, (int) Cu.IconIndex.Stop, "/u", true);
-                        Cu.CreateCommonShortcuts(string.Format("{0}/{1}", "MetaServer", "Info"), msStatus, (int) Cu.IconIndex.Info, "/s", true);
-                        Cu.CreateCommonShortcuts(string.Format("{0}/{1}", "MetaServer", "Manage"), msStatus, (int) Cu.IconIndex.None, "", true);
+                        Utilities.CreateCommonShortcuts(string.Format("{0}/{1}", "MetaServer", "Start or restart"), msStatus, (int) Utilities.IconIndex.Software, "/i", true);
+                        Utilities.CreateCommonShortcuts(string.Format("{0}/{1}", "MetaServer", "Stop"), msStatus, (int) Utilities.IconIndex.Stop, "/u", true);
+                        Utilities.CreateCommonShortcuts(string.Format("{0}/{1}", "MetaServer", "Info"), msStatus, (int) Utilities.IconIndex.Info, "/s", true);
+                        Utilities.CreateCommonShortcuts(string.Format("{0}/{1}", "MetaServer", "Manage"), msStatus, (int) Utilities.IconIndex.None, "", true);
 
                         RefreshDesktop();
 
                         // The uninstall record gets the "MS" section only when the application was
                         // actually installed, so an Older skip leaves it out.
-                        Cu.RegisterProduct(m_ApplicationId, m_ApplicationName, m_ApplicationStringId, m_ApplicationCategory, m_Version, m_ApplicationTargets, metaServerExe);
+                        Utilities.RegisterProduct(m_ApplicationId, m_ApplicationName, m_ApplicationStringId, m_ApplicationCategory, m_Version, m_ApplicationTargets, metaServerExe);
 
                         writer.Write("MS");
                         writer.Write(m_ApplicationName);
@@ -395,7 +395,7 @@ namespace Installer.Modules
                         writer.Write(m_ApplicationExe);
                         writer.Write(m_Version);
                     }
-                    Cu.RemoveOldStyleUninstaller("MetaServer", (int) Cu.IconIndex.None);
+                    Utilities.RemoveOldStyleUninstaller("MetaServer", (int) Utilities.IconIndex.None);
 
                     // remove end user shortcuts if any
                     var desktop = IOPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "MetaServer.lnk");
@@ -467,8 +467,8 @@ namespace Installer.Modules
                             // pull workflow id from the already installed file.
                             Guid existingId = WorkflowId(workflowRecordTargetFileName);
 
-                            Cu.DeleteFile(workflowRecordTargetFileName, false);
-                            Cu.CopyFile(workflowRecordSourceFileName, workflowRecordTargetFileName, Cu.CopyMode.Overwrite, true);
+                            Utilities.DeleteFile(workflowRecordTargetFileName, false);
+                            Utilities.CopyFile(workflowRecordSourceFileName, workflowRecordTargetFileName, Utilities.CopyMode.Overwrite, true);
 
                             if (disableWorkflowsAndTasks)
                                 DisableWorkflow(workflowRecordTargetFileName);
@@ -497,7 +497,7 @@ namespace Installer.Modules
                             string masterFolder = IOPath.Combine(IOPath.Combine(dataFolderLocation, "Masters"), id.ToString());
                             // Masters are stored under the final id, so they must be copied after
                             // any reassignment.
-                            Cu.CopyDirectory(IOPath.Combine(folder, w.ToString() + "M"), masterFolder);
+                            Utilities.CopyDirectory(IOPath.Combine(folder, w.ToString() + "M"), masterFolder);
 
                             if (!workflowDict.Keys.Contains(id))
                                 workflowDict.Add(id, workflowName);
@@ -565,8 +565,8 @@ namespace Installer.Modules
                             // pull task id from the already installed file.
                             Guid existingId = TaskId(taskRecordTargetFileName);
 
-                            Cu.DeleteFile(taskRecordTargetFileName, false);
-                            Cu.CopyFile(taskRecordSourceFileName, taskRecordTargetFileName, Cu.CopyMode.Overwrite, true);
+                            Utilities.DeleteFile(taskRecordTargetFileName, false);
+                            Utilities.CopyFile(taskRecordSourceFileName, taskRecordTargetFileName, Utilities.CopyMode.Overwrite, true);
 
                             if (disableWorkflowsAndTasks)
                                 DisableTask(taskRecordTargetFileName);
@@ -603,7 +603,7 @@ namespace Installer.Modules
                     string resourceDataFolder = IOPath.Combine(dataFolderLocation, "Resources");
 
                     // The resource folder is created up front so the copies below have a target.
-                    Cu.CreateDirectory(resourceDataFolder);
+                    Utilities.CreateDirectory(resourceDataFolder);
 
                     // install resources
                     for (int r = 0; r < m_ResourceNames.Length; ++r)
@@ -626,7 +626,7 @@ namespace Installer.Modules
                                 // keeps its GUID instead.
                                 if (!File.Exists(resourceTargetFileName))
                                 {
-                                    Cu.CopyFile(resourceSourceFileName, resourceTargetFileName, Cu.CopyMode.Overwrite, true);
+                                    Utilities.CopyFile(resourceSourceFileName, resourceTargetFileName, Utilities.CopyMode.Overwrite, true);
                                 }
                                 else
                                 {
@@ -763,7 +763,7 @@ namespace Installer.Modules
         {
             try
             {
-                return Cu.RegistryValue(@"SOFTWARE\DorreNia\" + id, "InstallLocation");
+                return Utilities.RegistryValue(@"SOFTWARE\DorreNia\" + id, "InstallLocation");
             }
             catch (Exception)
             {

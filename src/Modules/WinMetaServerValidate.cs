@@ -4,9 +4,9 @@ using Directory = System.IO.Directory;
 using Environment = System.Environment;
 using File = System.IO.File;
 using IOPath = System.IO.Path;
-using Av = System.Reflection.AssemblyName;
+using AssemblyName = System.Reflection.AssemblyName;
 using Process = System.Diagnostics.Process;
-using Cu = Installer.Common.Utilities;
+using Utilities = Installer.Common.Utilities;
 
 namespace Installer.Modules
 {
@@ -137,7 +137,7 @@ namespace Installer.Modules
                         try
                         {
                             var installingVersion = new Version(m_Version);
-                            var productVersion = Av.GetAssemblyName(applicationExe).Version;
+                            var productVersion = AssemblyName.GetAssemblyName(applicationExe).Version;
                             if (installingVersion < productVersion)
                                 mode = InstallMode.Older;
                             else if (installingVersion == productVersion)
@@ -158,22 +158,22 @@ namespace Installer.Modules
 
                         // Clears out the old uninstaller and the earlier MetaServerValidation
                         // folders before copying into the Validation folder.
-                        Cu.RemoveOldStyleUninstaller(m_ApplicationStringId, (int)Cu.IconIndex.Software);
-                        Cu.DeleteDirectory(IOPath.Combine(applicationFolder, "DorreNia\\Programs\\MetaServerValidation"));
-                        Cu.DeleteDirectory(IOPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"DorreNia\Programs\MetaServerValidation"));
-                        Cu.DeleteDirectory(targetFolder);
+                        Utilities.RemoveOldStyleUninstaller(m_ApplicationStringId, (int)Utilities.IconIndex.Software);
+                        Utilities.DeleteDirectory(IOPath.Combine(applicationFolder, "DorreNia\\Programs\\MetaServerValidation"));
+                        Utilities.DeleteDirectory(IOPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"DorreNia\Programs\MetaServerValidation"));
+                        Utilities.DeleteDirectory(targetFolder);
 
                         string commonFolder = IOPath.Combine(IOPath.GetDirectoryName(folder), "MC");
-                        Cu.DeleteDirectory(targetFolder);
-                        Cu.CopyCommonDirectory(msSource, commonFolder, targetFolder);
+                        Utilities.DeleteDirectory(targetFolder);
+                        Utilities.CopyCommonDirectory(msSource, commonFolder, targetFolder);
 
-                        Cu.DeleteShortcuts(@"Validation");
-                        Cu.DeleteShortcuts(@"MetaServer Operator");
+                        Utilities.DeleteShortcuts(@"Validation");
+                        Utilities.DeleteShortcuts(@"MetaServer Operator");
                         // The old "Validation" shortcut is replaced by a single "MetaServer
                         // Operator" shortcut.
-                        Cu.CreateCommonShortcuts(@"MetaServer Operator", applicationExe, (int)Cu.IconIndex.App);
+                        Utilities.CreateCommonShortcuts(@"MetaServer Operator", applicationExe, (int)Utilities.IconIndex.App);
 
-                        Cu.RegisterProduct(m_ApplicationId, m_ApplicationName, m_ApplicationStringId, m_ApplicationCategory, m_Version, m_ApplicationTargets, applicationExe);
+                        Utilities.RegisterProduct(m_ApplicationId, m_ApplicationName, m_ApplicationStringId, m_ApplicationCategory, m_Version, m_ApplicationTargets, applicationExe);
 
                         // The MV section is written in the same field order that Deserialize
                         // reads, with the targets last.
