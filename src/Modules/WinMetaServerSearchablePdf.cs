@@ -202,11 +202,11 @@ namespace Installer.Modules
 
                 // Every file in "RQ" is copied into tessdata on each run, whatever has been
                 // selected.
-                var xzf = Path.Combine(folder, @"RQ");
-                foreach (var rqf in Directory.GetFiles(xzf, @"*.*", SearchOption.TopDirectoryOnly))
+                var RQ = Path.Combine(folder, @"RQ");
+                foreach (var requiredFile in Directory.GetFiles(RQ, @"*.*", SearchOption.TopDirectoryOnly))
                 {
-                    var file = Path.GetFileName(rqf);
-                    Utilities.CopyFile(rqf, Path.Combine(root, file), Utilities.CopyMode.Overwrite, true);
+                    var file = Path.GetFileName(requiredFile);
+                    Utilities.CopyFile(requiredFile, Path.Combine(root, file), Utilities.CopyMode.Overwrite, true);
                 }
 
                 // A script's files are those whose names begin with the script name and a dot, so
@@ -214,17 +214,17 @@ namespace Installer.Modules
                 var scripts = m_Scripts.Where((t, index) => selected[index + offset]).ToArray();
                 var SC = Path.Combine(folder, @"SC");
                 foreach (var script in scripts)
-                    foreach (var tF in Directory.GetFiles(SC, @"*.*", SearchOption.TopDirectoryOnly))
+                    foreach (var sourceFile in Directory.GetFiles(SC, @"*.*", SearchOption.TopDirectoryOnly))
                     {
-                        var file = Path.GetFileName(tF);
+                        var file = Path.GetFileName(sourceFile);
                         if (file.StartsWith(script + @"."))
-                            Utilities.CopyFile(tF, Path.Combine(tessdata, file), Utilities.CopyMode.Overwrite, true);
+                            Utilities.CopyFile(sourceFile, Path.Combine(tessdata, file), Utilities.CopyMode.Overwrite, true);
                     }
 
                 if (0 < scripts.Length)
                 {
                     writer.Write(@"SC");
-                    writer.Write(scripts.ToArray());
+                    writer.Write(scripts);
                 }
                 // The language items follow all the script items, chosen or not.
                 offset += m_Scripts.Length;
@@ -232,19 +232,19 @@ namespace Installer.Modules
                 var languages = m_Languages.Where((t, index) => selected[index + offset]).ToArray();
                 var LG = Path.Combine(folder, @"LG");
                 foreach (var language in languages)
-                    foreach (var tF in Directory.GetFiles(LG, @"*.*", SearchOption.TopDirectoryOnly))
+                    foreach (var sourceFile in Directory.GetFiles(LG, @"*.*", SearchOption.TopDirectoryOnly))
                     {
-                        var file = Path.GetFileName(tF);
+                        var file = Path.GetFileName(sourceFile);
                         // Language files go to the tessdata root, while script files go to
                         // tessdata\script.
                         if (file.StartsWith(language + @"."))
-                            Utilities.CopyFile(tF, Path.Combine(root, file), Utilities.CopyMode.Overwrite, true);
+                            Utilities.CopyFile(sourceFile, Path.Combine(root, file), Utilities.CopyMode.Overwrite, true);
                     }
 
                 if (0 < languages.Length)
                 {
                     writer.Write(@"LG");
-                    writer.Write(languages.ToArray());
+                    writer.Write(languages);
                 }
 
                 writer.Write(@"XX");
