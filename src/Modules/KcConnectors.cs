@@ -345,11 +345,10 @@ namespace Installer.Modules
     {
       using (RegistryKey pathKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("SOFTWARE\\DorreNia"))
       {
-        string registerId = id;
         // Deleting the old key first means values from an earlier registration cannot survive next
         // to the new ones.
-        pathKey.DeleteSubKeyTree(registerId, false);   // Remove existing key if present
-        using (RegistryKey registerKey = pathKey.CreateSubKey(registerId))
+        pathKey.DeleteSubKeyTree(id, false);   // Remove existing key if present
+        using (RegistryKey registerKey = pathKey.CreateSubKey(id))
         {
           registerKey.SetValue("Category", category);
           registerKey.SetValue("Name", stringId);

@@ -99,10 +99,10 @@ namespace Installer.Modules
                     versions[i] = reader.ReadString();
                     targets[i] = reader.ReadString();
                     connectorInstallableProductInfos[i] = new List<Tuple<String, String[]>>();
-                    Int32 index = reader.ReadInt32();
-                    // Pre-decrement runs the body exactly index times; a count of zero or below
+                    Int32 number = reader.ReadInt32();
+                    // Pre-decrement runs the body exactly number times; a count of zero or below
                     // reads no entries.
-                    while (0 <= --index)
+                    while (0 <= --number)
                     {
                         String tag = reader.ReadString();
                         String[] files = reader.ReadArrayString();
@@ -166,12 +166,11 @@ namespace Installer.Modules
                 // per-connector folder.
                 String sharedPublicPath = Path.Combine(expressBin, "ExportConnectors");
 
-                for (Int32 connectorIndex = 0; connectorIndex < m_ConnectorNames.Length; ++connectorIndex)
+                for (Int32 index = 0; index < m_ConnectorNames.Length; ++index)
                 {
-                    Int32 index = connectorIndex;
                     String connectorName = m_ConnectorNames[index];
                     String connectorId = m_ConnectorIds[index];
-                    String connectorStringId = m_ConnectorStringIds[connectorIndex];
+                    String connectorStringId = m_ConnectorStringIds[index];
                     String connectorDll = Path.Combine(sharedPublicPath, m_ConnectorDlls[index]);
                     // Each connector's target string may list several targets separated by ';'.
                     Boolean expressValid = AnyValidTarget(m_ConnectorTargets[index].Split(';'));
@@ -290,14 +289,14 @@ namespace Installer.Modules
                             }
                             else if ("CB.Exp.Co.PI" == tuple.Item1)
                             {
-                                String postIntallerShexNewFolder = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DorreNia\\Express\\ExportConnectors"), connectorStringId);
+                                String postInstallerFolder = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DorreNia\\Express\\ExportConnectors"), connectorStringId);
                                 // Entry layout: [0] flag, [1] subfolder, [2] executable name, [3]
                                 // restart flag. The executable is queued for the caller to run,
                                 // not launched here.
                                 if (tuple.Item2[0] == "0")
                                 {
                                     String name = tuple.Item2[1];
-                                    String execFolder = Path.Combine(postIntallerShexNewFolder, name);
+                                    String execFolder = Path.Combine(postInstallerFolder, name);
                                     Installer.Common.Utilities.CopyDirectory(Path.Combine(Path.Combine(sourcePath, tuple.Item1), name), execFolder, null);
                                     String execName = execFolder + "\\" + tuple.Item2[2];
                                     String requiresExpressRestart = tuple.Item2[3];
@@ -379,11 +378,10 @@ namespace Installer.Modules
         {
             using (var root = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("SOFTWARE\\DorreNia"))
             {
-                String key = id;
                 // The existing key is removed first so values left from an earlier registration do
                 // not survive; the false argument means a missing key is not an error.
-                root.DeleteSubKeyTree(key, false);
-                using (var productKey = root.CreateSubKey(key))
+                root.DeleteSubKeyTree(id, false);
+                using (var productKey = root.CreateSubKey(id))
                 {
                     productKey.SetValue("Category", NormalizedCategory(category));
                     productKey.SetValue("Name", stringId);
