@@ -60,11 +60,11 @@ namespace Installer.Modules
             // rather than a partial read.
             if (1000 == reader.ReadInt32())
             {
-                String expressName = String.Empty;
-                String expressId = String.Empty;
-                String expressStringId = String.Empty;
-                String expressCategory = String.Empty;
-                String expressExe = String.Empty;
+                String applicationName = String.Empty;
+                String applicationId = String.Empty;
+                String applicationStringId = String.Empty;
+                String applicationCategory = String.Empty;
+                String applicationExe = String.Empty;
                 String[] applicationTargets = new String[0];
                 String version = null;
 
@@ -78,11 +78,11 @@ namespace Installer.Modules
                     {
                         // Field order must match the "CC" block written by Install: name, id,
                         // string id, category, exe, version, then targets.
-                        expressName = reader.ReadString();
-                        expressId = reader.ReadString();
-                        expressStringId = reader.ReadString();
-                        expressCategory = reader.ReadString();
-                        expressExe = reader.ReadString();
+                        applicationName = reader.ReadString();
+                        applicationId = reader.ReadString();
+                        applicationStringId = reader.ReadString();
+                        applicationCategory = reader.ReadString();
+                        applicationExe = reader.ReadString();
                         version = reader.ReadString();
                         applicationTargets = reader.ReadArrayString();
                     }
@@ -90,7 +90,7 @@ namespace Installer.Modules
 
                 // When no "CC" block is present the module keeps empty strings, an empty target
                 // list and a null version.
-                return new KxpCommander(1000, expressName, expressId, expressStringId, expressCategory, expressExe, applicationTargets, version);
+                return new KxpCommander(1000, applicationName, applicationId, applicationStringId, applicationCategory, applicationExe, applicationTargets, version);
             }
 
             throw new Exception("Deserialization: Unexpected version.");

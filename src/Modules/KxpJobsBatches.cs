@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using RegistrationClass = System.Tuple<System.String, System.String, System.String, System.String, System.String, System.String, System.String, System.String>;
 
 namespace Installer.Modules
 {
@@ -173,7 +172,7 @@ namespace Installer.Modules
                 }
 
                 var jobNames = new System.Collections.Generic.List<String>();
-                var batchNames = new System.Collections.Generic.List<String>();
+                var batchJobNames = new System.Collections.Generic.List<String>();
                 var batches = new System.Collections.Generic.List<String>();
 
                 // m_JobNames and m_BatchNames are parallel arrays. An entry with an empty batch
@@ -216,7 +215,7 @@ namespace Installer.Modules
                             }
 
                             // install batch
-                            batchNames.Add(jobName);
+                            batchJobNames.Add(jobName);
                             batches.Add(batchName);
                             String batchPath = Path.Combine(Path.Combine(batchesPath, jobName), batchName);
                             Installer.Common.Utilities.DeleteDirectory(batchPath);
@@ -236,7 +235,7 @@ namespace Installer.Modules
                 if (0 < batches.Count)
                 {
                     writer.Write("BN");
-                    writer.Write(batchNames.ToArray());
+                    writer.Write(batchJobNames.ToArray());
                     writer.Write(batches.ToArray());
                 }
                 writer.Write("XX");
