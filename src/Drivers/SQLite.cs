@@ -21,11 +21,11 @@ namespace Installer.Drivers
         /// Copies the driver file into ProgramFiles\DorreNia\Drivers\SQLite, overwriting any older
         /// copy, then writes its ODBC registration under HKLM.
         /// </summary>
-        internal static void Install(string folder, string driverName)
+        internal static void Install(string folder, string driverFileName)
         {
-            string sourceFileName = Path.Combine(folder, driverName);
+            string sourceFileName = Path.Combine(folder, driverFileName);
             string driverPath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"DorreNia\Drivers"), @"SQLite");
-            string destinationFileName = Path.Combine(driverPath, driverName);
+            string destinationFileName = Path.Combine(driverPath, driverFileName);
             Common.Utilities.CreateDirectory(driverPath);
             Common.Utilities.CopyFile(sourceFileName, destinationFileName, Common.Utilities.CopyMode.Overwrite, true);
 
