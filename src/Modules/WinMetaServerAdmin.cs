@@ -120,9 +120,9 @@ namespace Installer.Modules
             var commands = new System.Collections.Generic.List<Tuple<string, string>>();
             if (1000 == m_InstallVersion)
             {
-                var pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                var proc = Path.Combine(pf, @"DorreNia\Programs\Admin");
-                var appExe = Path.Combine(proc, m_ApplicationExe);
+                var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+                var adminFolder = Path.Combine(programFiles, @"DorreNia\Programs\Admin");
+                var appExe = Path.Combine(adminFolder, m_ApplicationExe);
 
                 // Refuses to run while an "Admin" process has this exe loaded, because its folder
                 // is deleted below. MainModule can throw for processes this installer cannot
@@ -160,20 +160,20 @@ namespace Installer.Modules
                         // before the current layout is laid down.
                         Utilities.RemoveOldStyleUninstaller(m_ApplicationStringId, 2);
 
-                        Utilities.DeleteDirectory(Path.Combine(pf, @"DorreNia\Programs\MetaServerAdmin"));
+                        Utilities.DeleteDirectory(Path.Combine(programFiles, @"DorreNia\Programs\MetaServerAdmin"));
                         Utilities.DeleteDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"DorreNia\Programs\MetaServerAdmin"));
 
                         // The shared client files sit beside the install folder, so "folder\MA"
-                        // and "parent-of-folder\MC" are merged into proc.
+                        // and "parent-of-folder\MC" are merged into adminFolder.
                         var client = Path.Combine(Path.GetDirectoryName(folder), @"MC");
 
-                        // proc and the MetaMan folder are wiped first, so files dropped from this
-                        // release do not linger from the old one.
-                        Utilities.DeleteDirectory(proc);
-                        var metaMan = Path.Combine(Path.GetDirectoryName(proc), @"MetaMan");
+                        // adminFolder and the MetaMan folder are wiped first, so files dropped from
+                        // this release do not linger from the old one.
+                        Utilities.DeleteDirectory(adminFolder);
+                        var metaMan = Path.Combine(Path.GetDirectoryName(adminFolder), @"MetaMan");
                         Utilities.DeleteDirectory(metaMan);
 
-                        Utilities.CopyCommonDirectory(dataFiles, client, proc);
+                        Utilities.CopyCommonDirectory(dataFiles, client, adminFolder);
 
                         var manFiles = Path.Combine(folder, @"MM");
                         if (Directory.Exists(manFiles))
@@ -192,13 +192,13 @@ namespace Installer.Modules
                         // Each command packs the executable and its arguments around a "|"
                         // separator; the runtime setup runs silently with the install folder and
                         // application name.
-                        vrsSetup += string.Concat(@"|-s -a", @" DIR=""", proc, @"""", @" APP=""Admin""");
+                        vrsSetup += string.Concat(@"|-s -a", @" DIR=""", adminFolder, @"""", @" APP=""Admin""");
                         commands.Add(new Tuple<string, string>(vrsSetup, string.Empty));
 
                         // The patch is queued after the runtime setup, so it runs after it if
                         // commands execute in list order.
                         var vrsPatch = Path.Combine(actions, @"Kofax VRS\PostInstall\VrsSdkPatch.exe");
-                        vrsPatch += string.Concat(@"|/d """, proc, @"""");
+                        vrsPatch += string.Concat(@"|/d """, adminFolder, @"""");
                         commands.Add(new Tuple<string, string>(vrsPatch, string.Empty));
 
                         // Shortcuts under both the current and the older name are removed before a

@@ -341,20 +341,20 @@ namespace Installer.Modules
                         // The program folder and the MetaMan folder are wiped before copying so no
                         // stale files survive from a previous install.
                         Utilities.DeleteDirectory(cbFolder);
-                        string msmSource = IOPath.Combine(IOPath.GetDirectoryName(cbFolder), "MetaMan");
-                        Utilities.DeleteDirectory(msmSource);
+                        string metaManFolder = IOPath.Combine(IOPath.GetDirectoryName(cbFolder), "MetaMan");
+                        Utilities.DeleteDirectory(metaManFolder);
                         Utilities.CopyCommonDirectory(msSource, commonFolder, cbFolder);
 
-                        string MmSource = IOPath.Combine(folder, "MM");
-                        if (Directory.Exists(MmSource))
-                            Utilities.CopyDirectory(MmSource, msmSource);
+                        string metaManSource = IOPath.Combine(folder, "MM");
+                        if (Directory.Exists(metaManSource))
+                            Utilities.CopyDirectory(metaManSource, metaManFolder);
 
                         // Copy Actions to their shared location.
                         string commonData = IOPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"DorreNia\Programs\MetaServer\Data\Actions");
-                        string dataFolder = IOPath.Combine(folder, "AC");
+                        string actionsSource = IOPath.Combine(folder, "AC");
                         // Actions are replaced as a whole in the shared data folder.
                         Utilities.DeleteDirectory(commonData);
-                        Utilities.CopyDirectory(dataFolder, commonData);
+                        Utilities.CopyDirectory(actionsSource, commonData);
 
                         string vrsSdk = IOPath.Combine(commonData, @"Kofax VRS\PostInstall\VRSSDKRT.exe");
                         // Post-install entries use "exe|arguments"; both tools are pointed at the

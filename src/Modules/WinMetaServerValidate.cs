@@ -115,8 +115,8 @@ namespace Installer.Modules
 
             if (m_InstallVersion == 1000)
             {
-                string applicationFolder = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                string targetFolder = IOPath.Combine(applicationFolder, "DorreNia\\Programs\\Validation");
+                string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+                string targetFolder = IOPath.Combine(programFiles, "DorreNia\\Programs\\Validation");
                 string applicationExe = IOPath.Combine(targetFolder, m_ApplicationExe);
 
                 // Refuses to overwrite the client while it runs from the target folder. Reading
@@ -159,7 +159,7 @@ namespace Installer.Modules
                         // Clears out the old uninstaller and the earlier MetaServerValidation
                         // folders before copying into the Validation folder.
                         Utilities.RemoveOldStyleUninstaller(m_ApplicationStringId, (int)Utilities.IconIndex.Software);
-                        Utilities.DeleteDirectory(IOPath.Combine(applicationFolder, "DorreNia\\Programs\\MetaServerValidation"));
+                        Utilities.DeleteDirectory(IOPath.Combine(programFiles, "DorreNia\\Programs\\MetaServerValidation"));
                         Utilities.DeleteDirectory(IOPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"DorreNia\Programs\MetaServerValidation"));
                         Utilities.DeleteDirectory(targetFolder);
 
