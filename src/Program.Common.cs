@@ -64,7 +64,7 @@ namespace Installer
                     // For disk name "X" the settings file opened is
                     // C:\CaptureBites\I\X\Modules.Settings.
                     using (Stream stream = new FileStream(Path.Combine(Path.Combine(@"C:\CaptureBites\I", disk), "Modules") + ".Settings", FileMode.Open, FileAccess.Read))
-                        Version1(true, silent, stream);
+                        Deserialize(true, silent, stream);
                 }
                 else
                 {
@@ -75,7 +75,7 @@ namespace Installer
                     if (customInstaller.Length == 1 && customInstaller[0] == 1)
                     {
                         using (MemoryStream stream = new MemoryStream(Common.NativeResources.Load(101)))
-                            Version1(false, silent, stream);
+                            Deserialize(false, silent, stream);
                     }
                 }
             }
@@ -84,7 +84,7 @@ namespace Installer
             }
         }
 
-        private static void Version1(bool fromDisk, bool silent, Stream stream)
+        private static void Deserialize(bool fromDisk, bool silent, Stream stream)
         {
             using (var reader = new TextDeserializer(stream))
                 Deserialize(fromDisk, silent, reader);

@@ -41,7 +41,7 @@ namespace Installer.Modules
     {
       get
       {
-        List<string> namesEx = new List<string>();
+        List<string> descriptions = new List<string>();
         foreach (InstFolder folder in m_Folders)
         {
           List<string> destinations = new List<string>();
@@ -56,7 +56,7 @@ namespace Installer.Modules
           {
             destinations.Add(directory);
           }
-          namesEx.Add(System.IO.Path.GetFileName(folder.Source) + " in " + string.Join(" and ", destinations));
+          descriptions.Add(System.IO.Path.GetFileName(folder.Source) + " in " + string.Join(" and ", destinations));
         }
 
         return new string[][]
@@ -65,7 +65,7 @@ namespace Installer.Modules
           {
             m_Folders.Length.ToString() + " " + (1 == m_Folders.Length ? "folder" : "folders")
           },
-          namesEx.ToArray()
+          descriptions.ToArray()
         };
       }
     }

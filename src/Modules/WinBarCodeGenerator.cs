@@ -277,9 +277,9 @@ namespace Installer.Modules
                 {
                     // The shipped Settings.xml is the source of profile definitions. Each profile
                     // is located by its Profiles/I/Name text.
-                    string patchedData = Path.Combine(folderBP, "Settings.xml");
+                    string packageSettings = Path.Combine(folderBP, "Settings.xml");
                     XmlDocument oldDoc = new XmlDocument();
-                    using (Stream stream = File.OpenRead(patchedData)) oldDoc.Load(stream);
+                    using (Stream stream = File.OpenRead(packageSettings)) oldDoc.Load(stream);
                     if (@"BarCodeGeneratorSettings" != oldDoc.DocumentElement.Name)
                     {
                         throw new Exception();
