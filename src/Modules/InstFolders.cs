@@ -152,8 +152,8 @@ namespace Installer.Modules
             foreach (string destination in destinations.Select(destination1 => new EvaluateDestination(destination1.Item1, destination1.Item2)).Select(evaluateDestination => evaluateDestination.Evaluate(Utilities.UserName, Utilities.ComputerName)).Where(directory => !string.IsNullOrEmpty(directory)))
             {
               // An existing destination is cleared first only when the folder's Error value is
-              // zero. Otherwise the copy goes over the existing contents.
-              if (System.IO.Directory.Exists(destination) && (int)folder1.Error == 0)
+              // Replace. Otherwise the copy goes over the existing contents.
+              if (System.IO.Directory.Exists(destination) && InstFolder.ErrorMode.Replace == folder1.Error)
               {
                 Utilities.DeleteDirectory(destination);
               }
